@@ -292,7 +292,7 @@ namespace Madden08Setup
                 string p = Path.GetFullPath(path);
                 // The trailing separator keeps "C:\Games\Madden" from matching a path under
                 // "C:\Games\Madden2".
-                string d = Path.GetFullPath(dir).TrimEnd('\\') + "\\";
+                string d = Path.GetFullPath(dir).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
                 return p.StartsWith(d, StringComparison.OrdinalIgnoreCase);
             }
             catch (Exception) { return false; }
