@@ -132,8 +132,6 @@ namespace Madden08Setup
             string dir = Install("game");
             Directory.CreateDirectory(Path.Combine(dir, "assets", "art"));
             File.WriteAllText(Path.Combine(dir, "assets", "art", "logo.png"), "png");
-            Directory.CreateDirectory(Path.Combine(dir, "dist"));
-            File.WriteAllText(Path.Combine(dir, "dist", "madden08.exe"), "");
             string data = Path.Combine(root, "docs", "madden08");
             Directory.CreateDirectory(data);
             string other = Install("other");
