@@ -25,22 +25,22 @@ namespace Madden08Setup
             if (args == null || args.Length == 0) return false;
             var cmd = args[0].ToLowerInvariant();
             // With no path given, the folder of the running exe is used.
-            string arg1 = args.Length > 1 ? args[1] : Path.GetDirectoryName(Application.ExecutablePath);
+            string dir = args.Length > 1 ? args[1] : Path.GetDirectoryName(Application.ExecutablePath);
 
             if (cmd == "/uninstall")
             {
-                Run(null, arg1, false);
+                Run(null, dir, false);
                 return true;
             }
             if (cmd == "/uninstall-copy")
             {
-                Run(null, arg1, true);
+                Run(null, dir, true);
                 return true;
             }
             if (cmd == "/register")
             {
                 // Normalize turns an unresolvable path into null, which makes Register do nothing.
-                Register(Normalize(arg1), s => MessageBox.Show(s, Title));
+                Register(Normalize(dir), s => MessageBox.Show(s, Title));
                 return true;
             }
             return false;
